@@ -98,6 +98,9 @@ namespace Celeste.Mod.BreakableSpinners
             Depth = -8500;
 
             Add(new PlayerCollider(OnPlayer));
+            // With attachToSolid the spinner rides the solid it touches when that solid wakes.
+            if (AttachToSolid)
+                Add(new StaticMover { SolidChecker = solid => CollideCheck(solid) });
 
             // With no frames at all, image stays null; Update guards on the same length check
             // before touching it.

@@ -73,6 +73,42 @@ namespace Celeste
         }
     }
 
+    /// <summary>Lets an entity ride a solid: the solid takes it on if SolidChecker accepts it.</summary>
+    public class StaticMover : Component
+    {
+        public Func<Solid, bool> SolidChecker;
+        public Solid Platform;
+    }
+
+    /// <summary>A box that, once awake, carries the static movers that touch it as it moves.</summary>
+    public class Solid : Entity
+    {
+        private readonly List<StaticMover> staticMovers = new();
+
+        public Solid(Vector2 position, float width, float height) : base(position)
+        {
+            Collider = new Hitbox(width, height);
+        }
+
+        public override void Awake(Scene scene)
+        {
+            base.Awake(scene);
+            foreach (StaticMover mover in scene.Entities.SelectMany(e => e.Components.OfType<StaticMover>()))
+                if (mover.Platform == null && mover.SolidChecker(this))
+                {
+                    mover.Platform = this;
+                    staticMovers.Add(mover);
+                }
+        }
+
+        public void Move(Vector2 amount)
+        {
+            Position += amount;
+            foreach (StaticMover mover in staticMovers)
+                mover.Entity.Position += amount;
+        }
+    }
+
     public static class Audio
     {
         public static readonly List<string> Played = new();

@@ -116,6 +116,7 @@ namespace Monocle
             component.Entity = this;
         }
 
+        public bool CollideCheck(Entity other) => Collider != null && other.Collider is Hitbox box && Collider.Collide(box);
         public T SceneAs<T>() where T : Scene => Scene as T;
         public void RemoveSelf() => Scene?.Remove(this);
 

@@ -75,6 +75,22 @@ public class SpinnerTests
     }
 
     [Fact]
+    public void AttachedSpinnerRidesTheSolidItTouches()
+    {
+        BreakableCrystalSpinner riding = Spinner(0, 0, ("attachToSolid", "true"));
+        BreakableCrystalSpinner unattached = Spinner(40, 0);
+        BreakableCrystalSpinner apart = Spinner(0, 50, ("attachToSolid", true));
+        var solid = new Solid(new Vector2(-10, 0), 60, 8);
+        level.Add(solid);
+        level.UpdateLists();
+
+        solid.Move(new Vector2(5, 3));
+        Assert.Equal(new Vector2(5, 3), riding.Position);
+        Assert.Equal(new Vector2(40, 0), unattached.Position);
+        Assert.Equal(new Vector2(0, 50), apart.Position);
+    }
+
+    [Fact]
     public void WakingLinksSpinnersCloserThan24OncePerPair()
     {
         Spinner(0, 0);
