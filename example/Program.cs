@@ -20,7 +20,7 @@ Player player = null;
 
 var lines = File.ReadLines(path).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
     .Where(words => words.Length > 0 && !words[0].StartsWith('#')).ToList();
-bool IsAction(string[] words) => words[0] is "core" or "player" or "frame";
+bool IsAction(string[] words) => words[0] is "core" or "player" or "frame" or "move";
 
 foreach (string[] words in lines.Where(words => !IsAction(words)))
 {
@@ -28,7 +28,10 @@ foreach (string[] words in lines.Where(words => !IsAction(words)))
     foreach (string[] pair in words.Skip(1).Select(w => w.Split('=', 2)))
         data.Values[pair[0]] = pair[1];
     data.Position = new Vector2(data.Float("x"), data.Float("y"));
-    Entity entity = ModLoader.CreateEntity(words[0], data, Vector2.Zero);
+    // Solids are the game's own; the rest come from the loaded mod.
+    Entity entity = words[0] == "Solid"
+        ? new Solid(data.Position, data.Float("width"), data.Float("height"))
+        : ModLoader.CreateEntity(words[0], data, Vector2.Zero);
     if (entity == null) Console.WriteLine($"unknown entity id, skipped: {words[0]}");
     else level.Add(entity);
 }
@@ -39,6 +42,9 @@ foreach (string[] words in lines.Where(IsAction))
 {
     if (words[0] == "core")
         level.CoreMode = words[1] == "hot" ? Session.CoreModes.Hot : Session.CoreModes.Cold;
+    else if (words[0] == "move")
+        foreach (Solid solid in level.Tracker.GetEntities<Solid>())
+            solid.Move(new Vector2(float.Parse(words[1]), float.Parse(words[2])));
     else if (words[0] == "frame")
         for (int i = int.Parse(words[1]); i > 0; i--) level.Update();
     else
