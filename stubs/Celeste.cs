@@ -58,7 +58,7 @@ namespace Celeste
             base.Update();
             foreach (Entity entity in Scene.Entities.ToArray())
                 foreach (PlayerCollider collider in entity.Components.OfType<PlayerCollider>())
-                    if (!Dead && entity.Collider != null && entity.Collider.Collide((Hitbox)Collider))
+                    if (!Dead && entity.CollideCheck(this))
                         collider.OnCollide(this);
         }
     }
