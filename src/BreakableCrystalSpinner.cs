@@ -80,11 +80,11 @@ namespace Celeste.Mod.BreakableSpinners
             }
 
             string suffix = ResolveColorSuffix(ColorKey);
-            var bgSuffix = GFX.Game.GetAtlasSubtextures("danger/crystal/bg_" + suffix).ToArray();
+            var colorBgFrames = GFX.Game.GetAtlasSubtextures("danger/crystal/bg_" + suffix).ToArray();
             // Filler texture prefers the first bg frame of the colour, then the first fg frame,
             // and is null only if both are missing.
-            fillerTexture = bgSuffix.Length > 0
-                ? bgSuffix[0]
+            fillerTexture = colorBgFrames.Length > 0
+                ? colorBgFrames[0]
                 : (fgFrames.Length > 0 ? fgFrames[0] : null);
 
             blueBgFrames = GFX.Game.GetAtlasSubtextures("danger/crystal/bg_blue").ToArray();
